@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 
 internal sealed class FileChabok : Form {
-    private static readonly Uri Origin = new Uri("https://203.0.113.10/");
+    private static readonly Uri Origin = new Uri(Environment.GetEnvironmentVariable("FILECHABOK_ORIGIN") ?? "https://203.0.113.10/");
     private readonly Microsoft.Web.WebView2.WinForms.WebView2 browser;
     private readonly FlowLayoutPanel status;
     private readonly Label message;
